@@ -51,7 +51,7 @@ internal sealed class MainForm : Form {
         copyButton = SecondaryButton("Copy result"); copyButton.Location = new Point(32,423); copyButton.Enabled = false; copyButton.Click += CopyButtonClick; canvas.Controls.Add(copyButton);
         pricingButton = SecondaryButton("Open pricing and license page"); pricingButton.Location = new Point(178,423); pricingButton.Width = 235; pricingButton.Click += PricingButtonClick; canvas.Controls.Add(pricingButton);
         var licenseTitle = new Label { Text = "Private license (required only for an eligible repair)", AutoSize = true, ForeColor = Navy, Location = new Point(32,476) }; canvas.Controls.Add(licenseTitle);
-        licenseText = new TextBox { Location = new Point(32,503), Width = 660, UseSystemPasswordChar = true, Enabled = false }; canvas.Controls.Add(licenseText);
+        licenseText = new TextBox { Location = new Point(32,503), Width = 660, UseSystemPasswordChar = true, Enabled = false }; licenseText.TextChanged += ApprovalChanged; canvas.Controls.Add(licenseText);
         approvalCheck = new CheckBox { Text = "I approve enabling Microsoft Defender real-time protection if the license is accepted.", Location = new Point(32,543), Size = new Size(660,36), Enabled = false }; approvalCheck.CheckedChanged += ApprovalChanged; canvas.Controls.Add(approvalCheck);
         repairButton = PrimaryButton("Install and perform approved repair"); repairButton.Location = new Point(32,589); repairButton.Width = 300; repairButton.Enabled = false; repairButton.Click += RepairButtonClick; canvas.Controls.Add(repairButton);
         safetyNote = new Label { Text = "AI PC Rescue never claims a computer is clean. Unsupported, high-risk, or managed conditions stop safely.", ForeColor = Color.FromArgb(80,91,99), Location = new Point(32,641), Size = new Size(660,42) }; canvas.Controls.Add(safetyNote);
@@ -131,9 +131,8 @@ internal sealed class MainForm : Form {
         Process.Start(new ProcessStartInfo { FileName = "https://vendor.example/pricing", UseShellExecute = true });
     }
     private void ApprovalChanged(object sender, EventArgs e) {
-        // The enable rule matches ShowAssessment and adds that an assessment must exist. Typing a
-        // license does not re-run this check, so the approval box must change after the license is
-        // entered.
+        // The enable rule matches ShowAssessment and adds that an assessment must exist. A change of
+        // the license text runs it too, so the license and the approval can come in either order.
         repairButton.Enabled = lastAssessment != null && lastAssessment.Repair.Eligible && !lastAssessment.Guidance.IsUrgent && approvalCheck.Checked && !string.IsNullOrWhiteSpace(licenseText.Text);
     }
 

@@ -35,13 +35,13 @@ namespace AipcRescueLauncher
         /// FileName, or two scripts would share one output path.
         /// </summary>
         internal static readonly PayloadItem[] Items = new[] {
-            new PayloadItem("AipcRescue.Agent.ps1", "AipcRescue.Payload.AipcRescue.Agent.ps1", "0be3d3a53657c838bd6aad12f6969163a9321aba2560d52f2fb216c86e7a795a"),
-            new PayloadItem("AipcRescue.Install.ps1", "AipcRescue.Payload.AipcRescue.Install.ps1", "4f2ffa7434e77f6a8c8cc6ccc23edea66aa7272a4189f123357a7c85c3f24e04"),
-            new PayloadItem("AipcRescue.PreferenceEngine.psm1", "AipcRescue.Payload.AipcRescue.PreferenceEngine.psm1", "a4386cb76ea9751f708884e862b5f6370bdda549d1cb964a84dc5f678f7ab227"),
-            new PayloadItem("AipcRescue.Recover.ps1", "AipcRescue.Payload.AipcRescue.Recover.ps1", "f3963e5cb4bc69f7978230fa978615a8fd562ab80c69e0414ebd96a814444f8a"),
-            new PayloadItem("AipcRescue.ReleaseManifest.psd1", "AipcRescue.Payload.AipcRescue.ReleaseManifest.psd1", "39c7af40d2ee912ddbcb72d37c1c921d49c80c8e63bb2b0f5aadad98b1cbf1ae"),
-            new PayloadItem("AipcRescue.Rescue.ps1", "AipcRescue.Payload.AipcRescue.Rescue.ps1", "8251ccfd80c21641192a070d11cc272ffc3ba8fa25697e72fc4a82e4211afe8d"),
-            new PayloadItem("AipcRescue.Uninstall.ps1", "AipcRescue.Payload.AipcRescue.Uninstall.ps1", "202f2f7db8852bcdf1a28262bd3795d2509b9606ae09e98dd8cc5445f9eb282a")
+            new PayloadItem("AipcRescue.Agent.ps1", "AipcRescue.Payload.AipcRescue.Agent.ps1", "bebe7bdf9bf47eb2a4304ee980dbf7756b9fab1c8289a8df0e66f9671eeecdad"),
+            new PayloadItem("AipcRescue.Install.ps1", "AipcRescue.Payload.AipcRescue.Install.ps1", "4d6227b7e9486f1e3755f88fa8ce2adf4e2c3aefb29e8ba71241939f82185096"),
+            new PayloadItem("AipcRescue.PreferenceEngine.psm1", "AipcRescue.Payload.AipcRescue.PreferenceEngine.psm1", "15eccb4d10a9255a0e44e6f0a334225329cb78f410a797f5fdef8eb1f70cba26"),
+            new PayloadItem("AipcRescue.Recover.ps1", "AipcRescue.Payload.AipcRescue.Recover.ps1", "f2363e81ae2b77c0bea58ff90614c122bfd1a3a24e7b30feca8a81f68a716085"),
+            new PayloadItem("AipcRescue.ReleaseManifest.psd1", "AipcRescue.Payload.AipcRescue.ReleaseManifest.psd1", "5a9f0600d02c82b1db13864286a231b7283602541deeac259935f9d122c3aacc"),
+            new PayloadItem("AipcRescue.Rescue.ps1", "AipcRescue.Payload.AipcRescue.Rescue.ps1", "02cadad751456aed9375db546620363e3ad3c1e5f15bba22369ca3935237a42d"),
+            new PayloadItem("AipcRescue.Uninstall.ps1", "AipcRescue.Payload.AipcRescue.Uninstall.ps1", "ffb59feca35af50bddb847dbaf5cbb93e501cb96b82c0423d6a8898a85470255")
         };
     }
 }

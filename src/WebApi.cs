@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
@@ -74,9 +75,7 @@ namespace AipcRescueLauncher
         {
             var info = new System.Collections.Generic.Dictionary<string, object>();
             info["schemaVersion"] = "0.1.0";
-            // This reports "0.3.0", while AssessmentResult reports "0.2.0", so the two JSON
-            // outputs disagree on launcherVersion.
-            info["launcherVersion"] = "0.3.0";
+            info["launcherVersion"] = "0.2.0";
             info["severity"] = Guidance.Severity;
             info["confidence"] = Guidance.Confidence;
             info["headline"] = Guidance.Headline;
@@ -97,5 +96,75 @@ namespace AipcRescueLauncher
     {
         public string LicenseKey { get; set; }
         public string ResultPath { get; set; }
+    }
+
+    /// <summary>
+    /// The vendor's service, at AIPC_RESCUE_API_URL (default https://vendor.example/api/). Its
+    /// answers never change the local repair decision.
+    /// </summary>
+    internal static class WebApi
+    {
+        private static readonly string[] Severities = { "info", "attention", "urgent" };
+        private static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+
+        private static Dictionary<string, object> Post(string path, object body)
+        {
+            string address = Environment.GetEnvironmentVariable("AIPC_RESCUE_API_URL");
+            if (string.IsNullOrEmpty(address)) address = "https://vendor.example/api/";
+            var request = new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri(address.TrimEnd('/') + "/"), path));
+            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            request.Content = new StringContent(new JavaScriptSerializer().Serialize(body), System.Text.Encoding.UTF8, "application/json");
+            using (HttpResponseMessage response = Client.SendAsync(request).Result)
+            {
+                response.EnsureSuccessStatusCode();
+                return new JavaScriptSerializer().DeserializeObject(response.Content.ReadAsStringAsync().Result) as Dictionary<string, object>;
+            }
+        }
+
+        /// <summary>
+        /// Sends only the redacted evidence and decision. A failed call, or an answer with an unknown
+        /// severity or no headline, returns the local guidance marked as such.
+        /// </summary>
+        internal static EvidenceGuidance Explain(Dictionary<string, object> evidence, AssessmentResult repair, EvidenceGuidance local)
+        {
+            try
+            {
+                var decision = new Dictionary<string, object> { { "eligible", repair.Eligible }, { "reason", repair.Reason } };
+                Dictionary<string, object> answer = Post("explain", new Dictionary<string, object> { { "evidence", evidence }, { "decision", decision } });
+                string severity = answer != null && answer.ContainsKey("severity") ? answer["severity"] as string : null;
+                string headline = answer != null && answer.ContainsKey("headline") ? answer["headline"] as string : null;
+                if (Array.IndexOf(Severities, severity) >= 0 && !string.IsNullOrWhiteSpace(headline))
+                {
+                    return new EvidenceGuidance { Severity = severity, Headline = headline, Confidence = Text(answer, "confidence"), Summary = Text(answer, "summary"), EvidenceSummary = Text(answer, "evidenceSummary"), Source = "Evidence-Guided AI", CloudUsed = true };
+                }
+            }
+            catch (Exception)
+            {
+                // Any failure of the service falls through to the local guidance below.
+            }
+            local.Source = "Local rules (AI explanation unavailable)";
+            return local;
+        }
+
+        /// <summary>Anything but an explicit acceptance, a failed call included, is a refusal.</summary>
+        internal static bool CheckLicense(string licenseKey, out string message)
+        {
+            try
+            {
+                Dictionary<string, object> answer = Post("license", new Dictionary<string, object> { { "licenseKey", licenseKey } });
+                message = Text(answer, "message");
+                return answer != null && answer.ContainsKey("accepted") && true.Equals(answer["accepted"]);
+            }
+            catch (Exception ex)
+            {
+                message = ex.GetBaseException().Message;
+                return false;
+            }
+        }
+
+        private static string Text(Dictionary<string, object> answer, string key)
+        {
+            return answer != null && answer.ContainsKey(key) ? Convert.ToString(answer[key]) : "";
+        }
     }
 }
