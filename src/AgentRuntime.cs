@@ -80,7 +80,7 @@ namespace AipcRescueLauncher
                 AssessmentBundle fresh = Assess(work, out evidence);
                 string licenseMessage;
                 if (!fresh.Repair.Eligible || fresh.Guidance.IsUrgent) message = "The repair is no longer offered: " + fresh.Repair.Reason + " No change was made.";
-                else if (!WebApi.CheckLicense(repair.LicenseKey, out licenseMessage)) message = "The license was not accepted: " + licenseMessage + " No change was made.";
+                else if (!WebApi.CheckLicense(repair.LicenseKey, out licenseMessage)) message = "The license was not accepted: " + licenseMessage.TrimEnd('.') + ". No change was made.";
                 else
                 {
                     RunScript(work, "AipcRescue.Install.ps1", "-InstallRoot " + Quote(InstallRoot));
