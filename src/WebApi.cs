@@ -131,8 +131,7 @@ namespace AipcRescueLauncher
             {
                 var decision = new Dictionary<string, object> { { "eligible", repair.Eligible }, { "reason", repair.Reason } };
                 Dictionary<string, object> answer = Post("explain", new Dictionary<string, object> { { "evidence", evidence }, { "decision", decision } });
-                string severity = answer != null && answer.ContainsKey("severity") ? answer["severity"] as string : null;
-                string headline = answer != null && answer.ContainsKey("headline") ? answer["headline"] as string : null;
+                string severity = Text(answer, "severity"), headline = Text(answer, "headline");
                 if (Array.IndexOf(Severities, severity) >= 0 && !string.IsNullOrWhiteSpace(headline))
                 {
                     return new EvidenceGuidance { Severity = severity, Headline = headline, Confidence = Text(answer, "confidence"), Summary = Text(answer, "summary"), EvidenceSummary = Text(answer, "evidenceSummary"), Source = "Evidence-Guided AI", CloudUsed = true };
