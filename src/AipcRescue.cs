@@ -169,8 +169,8 @@ internal sealed class MainForm : Form {
             Process elevated = Process.Start(startInfo);
             if (elevated == null) throw new InvalidOperationException("Windows did not start the approved repair.");
             // The wait runs on a worker thread so the form keeps painting while the elevation
-            // prompt and the repair are still open.
-            await Task.Run(() => elevated.WaitForExit());
+            // prompt and the repair are still open; the process handle is released once it ends.
+            await Task.Run(() => { using (elevated) elevated.WaitForExit(); });
             // The result file is the only channel back from the elevated process. A missing file
             // is treated as an unconfirmed repair, and the exit code is not read.
             if (!File.Exists(resultPath)) throw new InvalidOperationException("The approved repair did not return a result. No repair was confirmed.");
