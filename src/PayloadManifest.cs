@@ -25,8 +25,7 @@ namespace AipcRescueLauncher
     internal static class PayloadManifest
     {
         /// <summary>
-        /// Not read by the serializers below. Those write their own launcherVersion literals, so
-        /// this constant has to be kept in step with them by hand.
+        /// The launcherVersion that the result JSON and the self-test report.
         /// </summary>
         internal const string ReleaseVersion = "0.2.0";
 

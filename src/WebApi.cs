@@ -27,10 +27,8 @@ namespace AipcRescueLauncher
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             var info = new System.Collections.Generic.Dictionary<string, object>();
-            // The schema and launcher versions are literals here, separate from
-            // PayloadManifest.ReleaseVersion.
             info["schemaVersion"] = "0.1.0";
-            info["launcherVersion"] = "0.2.0";
+            info["launcherVersion"] = PayloadManifest.ReleaseVersion;
             info["rescueVersion"] = RescueVersion;
             info["eligible"] = Eligible;
             info["reason"] = Reason;
@@ -75,7 +73,7 @@ namespace AipcRescueLauncher
         {
             var info = new System.Collections.Generic.Dictionary<string, object>();
             info["schemaVersion"] = "0.1.0";
-            info["launcherVersion"] = "0.2.0";
+            info["launcherVersion"] = PayloadManifest.ReleaseVersion;
             info["severity"] = Guidance.Severity;
             info["confidence"] = Guidance.Confidence;
             info["headline"] = Guidance.Headline;
