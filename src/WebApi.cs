@@ -26,7 +26,7 @@ namespace AipcRescueLauncher
         internal string ToSafeJson()
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            var info = new System.Collections.Generic.Dictionary<string, object>();
+            var info = new Dictionary<string, object>();
             info["schemaVersion"] = "0.1.0";
             info["launcherVersion"] = PayloadManifest.ReleaseVersion;
             info["rescueVersion"] = RescueVersion;
@@ -71,7 +71,7 @@ namespace AipcRescueLauncher
         /// </summary>
         internal string ToSafeJson()
         {
-            var info = new System.Collections.Generic.Dictionary<string, object>();
+            var info = new Dictionary<string, object>();
             info["schemaVersion"] = "0.1.0";
             info["launcherVersion"] = PayloadManifest.ReleaseVersion;
             info["severity"] = Guidance.Severity;
